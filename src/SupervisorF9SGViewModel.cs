@@ -532,10 +532,14 @@ namespace BribeRia.Supervisor.Model.F9SG
                 }
    
                 // Reactivates each stored subscription against the new gateway, whether it was
-                // created by a property getter or by CreateSubscription.
-                foreach (var sub in _subscriptions.Values)
+                // created by a property getter or by CreateSubscription. The lock keeps the UI
+                // thread from adding or removing one during the enumeration.
+                lock (_subscriptions)
                 {
-                    sub.activate(_f9sg);
+                    foreach (var sub in _subscriptions.Values)
+                    {
+                        sub.activate(_f9sg);
+                    }
                 }
 
                 log.Info("Reconnected successfully to Quavanor Services Gateway...");
@@ -562,15 +566,18 @@ namespace BribeRia.Supervisor.Model.F9SG
 
             // For a type already in the map, returns that entry unchanged and ignores columnNames.
             // A new entry is built with the current gateway and stored.
-            if (!_subscriptions.ContainsKey(statType))
+            lock (_subscriptions)
             {
-                rv = new SubscriptionF9SGViewModel(_f9sg, statType, columnNames);
+                if (!_subscriptions.ContainsKey(statType))
+                {
+                    rv = new SubscriptionF9SGViewModel(_f9sg, statType, columnNames);
 
-                _subscriptions.Add(statType, rv);
-            }
-            else
-            {
-                rv = _subscriptions[statType];
+                    _subscriptions.Add(statType, rv);
+                }
+                else
+                {
+                    rv = _subscriptions[statType];
+                }
             }
 
             log.Info("---CreateSubscription() for " + statType.ToString());
@@ -599,7 +606,10 @@ namespace BribeRia.Supervisor.Model.F9SG
         {
             // Dictionary.Remove on an absent key returns false without throwing. A removed type is
             // no longer reactivated on reconnect.
-            _subscriptions.Remove(statType);
+            lock (_subscriptions)
+            {
+                _subscriptions.Remove(statType);
+            }
         }
 
     }
