@@ -503,7 +503,7 @@ namespace BribeRia.Supervisor.Model.F9SG
             // no synchronizing object is set.
             try
             {
-                log.Info("Reconnecting to Quavanor Services Gateway...");
+                log.Info("Reconnecting to Five9 Services Gateway...");
 
                 // Captured before the old gateway is dropped, so the new one targets the same
                 // address.
@@ -542,7 +542,7 @@ namespace BribeRia.Supervisor.Model.F9SG
                     }
                 }
 
-                log.Info("Reconnected successfully to Quavanor Services Gateway...");
+                log.Info("Reconnected successfully to Five9 Services Gateway...");
             }
             catch (Exception eg)
             {
